@@ -1,0 +1,9 @@
+using Unity.Netcode;
+using UnityEngine;
+
+namespace LethalMinExtras
+{
+    public class Bombrock : NetworkBehaviour
+    {
+    }
+}

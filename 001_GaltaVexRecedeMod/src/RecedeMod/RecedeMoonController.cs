@@ -2,18 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using GameNetcodeStuff;
-using LethalModDataLib.Attributes;
-using LethalModDataLib.Enums;
 using NotezyLib;
 using Unity.Netcode;
 using UnityEngine;
 
 using UnityEngine.UI; 
 using TMPro;
-using Unity.Collections;
 using System.Linq;
 
 namespace RecedeMod

@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using LethalMin;
 using LethalMin.Pikmin;

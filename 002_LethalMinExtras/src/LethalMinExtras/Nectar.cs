@@ -4,7 +4,6 @@ using System.Linq;
 using GameNetcodeStuff;
 using LethalLib.Modules;
 using LethalMin;
-using LethalMin.Gen;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using LethalMin;
-using LethalMin.Gen;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;

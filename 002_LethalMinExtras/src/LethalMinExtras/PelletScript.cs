@@ -1,7 +1,6 @@
 using System.Collections;
 using GameNetcodeStuff;
 using LethalMin;
-using LethalMin.Gen;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -10,8 +9,6 @@ using LethalMin.Pikmin;
 using LethalLib;
 using LethalLib.Modules;
 using LethalConfig;
-using LethalConfig.ConfigItems;
-using LethalConfig.ConfigItems.Options;
 using BepInEx.Bootstrap;
 
 namespace LethalMinExtras;

@@ -3,10 +3,8 @@ namespace RecedeMod;
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using Unity.Collections;
 using Unity.Netcode;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using NotezyLib.Utils;
 

@@ -3,15 +3,11 @@ using HarmonyLib;
 using System;
 using System.Runtime.CompilerServices;
 using DigitalRuby.ThunderAndLightning;
-using DunGen;
 using RecedeMod;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using TMPro;
-using MaxWasUnavailable.LethalModDataLib.Attributes;
-using MaxWasUnavailable.LethalModDataLib.Enums;
-using MaxWasUnavailable.LethalModDataLib.Extensions;
 using NotezyLib;
 
 namespace RecedeMod;

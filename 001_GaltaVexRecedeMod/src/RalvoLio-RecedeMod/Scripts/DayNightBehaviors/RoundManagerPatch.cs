@@ -1,7 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
 using Unity.Netcode;
-using Unity.Collections;
 using NotezyLib;
 
 namespace RecedeMod.MoonPatches;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using DigitalRuby.ThunderAndLightning;
-using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
 using RecedeMod;

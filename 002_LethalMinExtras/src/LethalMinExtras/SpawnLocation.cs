@@ -1,0 +1,8 @@
+namespace LethalMinExtras;
+
+public enum SpawnLocation
+{
+    Indoor,
+    Outdoor,
+    Both
+}

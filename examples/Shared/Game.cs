@@ -1,0 +1,36 @@
+// The host part's start of a game, shared by the examples and the tests: a new game (no object, scene hook,
+// Harmony patch or plug-in left from the last one) and the one network host.
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
+
+public static class Game
+{
+    public static void New()
+    {
+        World.Reset();
+        new Harmony("host").UnpatchAll();
+        RpcRules.Reset();
+        Chainloader.Reset();
+        BepInEx.Logging.Logger.Lines.Clear();
+    }
+
+    public static NetworkManager StartHost()
+    {
+        var manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        Object.DontDestroyOnLoad(manager);
+        manager.StartHost();
+        return manager;
+    }
+
+    /// <summary>Creates an inactive object with components, for the host part to fill in before it wakes.</summary>
+    public static GameObject Make(string name, Transform parent, params System.Type[] components)
+    {
+        var go = new GameObject(name);
+        if (parent != null) go.transform.SetParent(parent, false);
+        else go.SetActive(false);
+        foreach (var type in components) go.AddComponent(type);
+        return go;
+    }
+}

@@ -5,7 +5,7 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
-public static class Game
+internal static class Game
 {
     public static void New()
     {

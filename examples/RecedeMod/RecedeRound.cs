@@ -46,6 +46,7 @@ public partial class RecedeRound
         World.Step(2);
         round.TimeOfDay.currentDayTimeStarted = true;
         round.StartOfRound.StartNewRoundEvent.Invoke();
+        round.AfterLanding();
         return round;
     }
 
@@ -63,6 +64,7 @@ public partial class RecedeRound
         StartOfRound.currentLevel = TimeOfDay.currentLevel = RoundManager.currentLevel = Level;
         TimeOfDay.currentLevelWeather = weather;
         BuildHud(systems.transform);
+        AddEnemies();
         LocalPlayer = MakePlayer("Local", 0, systems.transform);
         RemotePlayer = MakePlayer("Remote", 1, systems.transform);
         StartOfRound.allPlayerScripts = new[] { LocalPlayer, RemotePlayer };
@@ -74,6 +76,11 @@ public partial class RecedeRound
         LocalPlayer.GetComponent<NetworkObject>().Spawn();
         RemotePlayer.GetComponent<NetworkObject>().SpawnWithOwnership(1);
     }
+
+    /// <summary>The level's enemies and vents (RecedeRound.Enemies.cs).</summary>
+    partial void AddEnemies();
+    /// <summary>What happens once the round has started (RecedeRound.Enemies.cs).</summary>
+    partial void AfterLanding();
 
     void BuildHud(Transform parent)
     {

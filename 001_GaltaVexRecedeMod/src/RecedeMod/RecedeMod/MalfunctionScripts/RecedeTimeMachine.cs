@@ -204,16 +204,16 @@ public class RecedeTimeMachine : NetworkBehaviour
     private IEnumerator WaitToShiftPlayers(TimeMachineMalfunctionTime malfunction)
     {
         yield return new WaitForSeconds(17.5f);
-        ShiftTimeClientRpc();
+        ShiftTimeClientRpc(Malfunctions.IndexOf(malfunction));
     }
 
     [ClientRpc]
-    public void ShiftTimeClientRpc()
+    public void ShiftTimeClientRpc(int malfunctionIndex)
     {
-        ShiftTime();
+        ShiftTime(Malfunctions[malfunctionIndex]);
     }
 
-    public void ShiftTime()
+    public void ShiftTime(TimeMachineMalfunctionTime UpcomingMalfunction)
     {
         if (UpcomingMalfunction == null) return;
         foreach (var player in RecedeMoonController.Instance!.AllRecedePlayers)

@@ -42,6 +42,7 @@ public static class World
         Time = 0f; Frame = 0;
         SceneManagement.SceneManager.Reset();
         GUILayout.Reset();
+        Application.isEditor = false;
     }
 
     /// <summary>Plays frames of DeltaTime each.</summary>
@@ -218,7 +219,8 @@ public enum LogType { Error, Assert, Warning, Log, Exception }
 
 public static class Application
 {
-    public static bool isEditor => false;
+    /// <summary>Host part: true plays the game as in the Unity editor.</summary>
+    public static bool isEditor { get; set; }
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
     internal static void Log(string message, LogType type)

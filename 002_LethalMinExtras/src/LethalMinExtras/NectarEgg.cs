@@ -118,6 +118,7 @@ namespace LethalMinExtras
             spawnedNetObj.Spawn();
 
             var nectar = spawned.GetComponent<Nectar>();
+            nectar.StartTweenRpc(spawnPosition, targetFloor);
 
             NetworkObject.Despawn();
         }

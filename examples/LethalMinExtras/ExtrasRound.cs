@@ -100,10 +100,11 @@ public partial class ExtrasRound
         foreach (var pikmin in Idle.Take(count).ToList()) pikmin.LatchOnto(trigger);
     }
 
-    /// <summary>An idle Pikmin of another type than the bud's walks in: its collision body enters the bud's trigger.</summary>
-    public PikminAI WalkInto(CandyPopBud bud)
+    /// <summary>A Pikmin (by default an idle one of another type than the bud's) walks in: its collision body enters
+    /// the bud's trigger.</summary>
+    public PikminAI WalkInto(CandyPopBud bud, PikminAI pikmin = null)
     {
-        var pikmin = Idle.First(p => p.pikminType != bud.TransformType);
+        pikmin ??= Idle.First(p => p.pikminType != bud.TransformType);
         pikmin.agent.Warp(bud.transform.position);
         bud.OnTriggerEnter(pikmin.transform.Find("Collision").GetComponent<Collider>());
         return pikmin;

@@ -39,8 +39,9 @@ public partial class ExtrasRound
     public Nectar Nectar => Object.FindObjectOfType<Nectar>();
     public IEnumerable<PikminAI> Idle => Object.FindObjectsOfType<PikminAI>().Where(p => p.CurrentIntention == Pintent.Idle);
 
-    /// <summary>Registers the Pikmin types, starts a round with a player and idle Pikmin, and places a Posy, a
-    /// Candypop Bud and a Nectar Egg from the registered prefabs. Their first frame is not yet played.</summary>
+    /// <summary>Registers the Pikmin types, starts a round with a player and idle Pikmin, places a Posy, a Candypop
+    /// Bud and a Nectar Egg from the registered prefabs, and builds a soft-body model (its mesh's vertices are more
+    /// than the bundle's manifest holds). Their first frame is not yet played.</summary>
     public static ExtrasRound Land(int seed, int daysSpent)
     {
         Random.InitState(seed);

@@ -14,6 +14,7 @@ var round = ExtrasRound.Land(seed, days);
 void Say(string what) => Console.WriteLine($"[Host {World.Time,7:0.00}s] {what}");
 
 World.RunFor(1f);
+Say($"The soft body's cloth pins {round.SoftBody.GetComponent<Cloth>().coefficients.Count(c => c.maxDistance == 0f)} of its 10 vertices");
 if (round.Bud != null)
 {
     Say($"The Candypop Bud is {round.Bud.TransformType.PikminName}, open: {round.Bud.GetComponent<Animator>().GetBool("Open")}; a Pikmin of another type walks into it");

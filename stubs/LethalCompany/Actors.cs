@@ -83,6 +83,9 @@ public class NutcrackerEnemyAI : EnemyAI
     }
 }
 
+/// <summary>The Manticoil, a bird that flies about by day and never targets a player.</summary>
+public class DoublewingAI : EnemyAI { }
+
 public class Item : ScriptableObject
 {
     public string itemName = "";

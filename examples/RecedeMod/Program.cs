@@ -3,6 +3,7 @@
 // their existence times, a player on another timeline seen as an echo, and a player walking into the tesla coil.
 // Usage: dotnet run --project examples/RecedeMod -- [map seed] [weather: None, Rainy, Eclipsed, ...]
 using System;
+using System.Linq;
 using RecedeMod;
 using UnityEngine;
 
@@ -20,7 +21,7 @@ Console.WriteLine($"[Host] {local.name} walks into the tesla coil");
 round.LocalPlayer.transform.position = round.TeslaCoil.transform.position;
 round.TeslaCoil.OnTriggerEnter(round.LocalPlayer.GetComponent<Collider>());
 World.RunFor(1f);
-Console.WriteLine($"[Host] {local.name}: dead {round.LocalPlayer.isPlayerDead} by {round.LocalPlayer.causeOfDeath}, heard {string.Join(", ", round.TeslaCoil.audioSource.PlayedClips)}");
+Console.WriteLine($"[Host] {local.name}: dead {round.LocalPlayer.isPlayerDead} by {round.LocalPlayer.causeOfDeath}, heard {string.Join(", ", round.TeslaCoil.audioSource.PlayedClips.Select(c => c.name))}");
 round.PlayDay();
 UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(RecedeRound.SceneName);
 return 0;

@@ -45,7 +45,7 @@ public abstract class EnemyAI : NetworkBehaviour
         && (!cannotBeInShip || !playerScript.isInHangarShipRoom)
         && (overrideInsideFactoryCheck || playerScript.isInsideFactory != isOutside);
 
-    /// <summary>The nearest targetable player within range.</summary>
+    /// <summary>The nearest player within range (sight only: whether it may be targeted is the AI's own check).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1) => ClosestInRange(range);
 
@@ -53,7 +53,7 @@ public abstract class EnemyAI : NetworkBehaviour
     public PlayerControllerB CheckLineOfSightForClosestPlayer(float width = 45f, int range = 60, int proximityAwareness = -1, float bufferDistance = 0f) => ClosestInRange(range);
 
     PlayerControllerB ClosestInRange(float range) => StartOfRound.Instance.allPlayerScripts
-        .Where(p => PlayerIsTargetable(p) && Vector3.Distance(p.transform.position, transform.position) < range)
+        .Where(p => Vector3.Distance(p.transform.position, transform.position) < range)
         .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
 
     /// <summary>The player that touched the enemy, if the enemy may act on it.</summary>
@@ -73,7 +73,7 @@ public class NutcrackerEnemyAI : EnemyAI
     public bool CheckLineOfSightForLocalPlayer(float width = 45f, int range = 60, int proximityAwareness = -1)
     {
         var local = GameNetworkManager.Instance.localPlayerController;
-        return PlayerIsTargetable(local) && Vector3.Distance(local.transform.position, transform.position) < range;
+        return Vector3.Distance(local.transform.position, transform.position) < range;
     }
 
     public override void OnCollideWithPlayer(Collider other)

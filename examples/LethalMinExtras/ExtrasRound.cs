@@ -55,11 +55,7 @@ public partial class ExtrasRound
         round.Player = Game.Make("Player", null, typeof(NetworkObject), typeof(PlayerControllerB)).GetComponent<PlayerControllerB>();
         round.StartOfRound.allPlayerScripts = new[] { round.Player };
         round.StartOfRound.localPlayerController = round.Player;
-        foreach (var root in new Component[] { round.StartOfRound, round.Player })
-        {
-            root.gameObject.SetActive(true);
-            root.GetComponent<NetworkObject>().Spawn();
-        }
+        Game.Wake(round.StartOfRound, round.Player);
         for (int i = 0; i < 6; i++)
             round.Manager.SpawnPikminOnServer(round.Types[i % 3], new Vector3(i - 3, 0f, -2f), Quaternion.identity, new PikminSpawnProps());
         round.Posy = Place<PelletPosy>("Posie", new Vector3(4f, 0f, 0f));

@@ -71,8 +71,7 @@ public partial class RecedeRound
         StartOfRound.localPlayerController = systems.GetComponent<GameNetworkManager>().localPlayerController = LocalPlayer;
         StartOfRound.activeCamera = LocalPlayer.gameplayCamera;
         StartOfRound.connectedPlayersAmount = 1;
-        systems.SetActive(true);
-        systems.GetComponent<NetworkObject>().Spawn();
+        Game.Wake(systems.transform);
         LocalPlayer.GetComponent<NetworkObject>().Spawn();
         RemotePlayer.GetComponent<NetworkObject>().SpawnWithOwnership(1);
     }
@@ -144,11 +143,7 @@ public partial class RecedeRound
         TeslaCoil.zapfarSound = new AudioClip { name = "ZapFar" };
         TeslaCoil.lightningEffect = MakeLightning("Lightning", coil.transform);
 
-        foreach (var root in new Component[] { Controller, RecedeTime, TimeMachine, TeslaCoil })
-        {
-            root.gameObject.SetActive(true);
-            root.GetComponent<NetworkObject>().Spawn();
-        }
+        Game.Wake(Controller, RecedeTime, TimeMachine, TeslaCoil);
     }
 
     static LightningBoltPrefabScript MakeLightning(string name, Transform parent)

@@ -33,4 +33,14 @@ internal static class Game
         foreach (var type in components) go.AddComponent(type);
         return go;
     }
+
+    /// <summary>Wakes objects that Make built and spawns their NetworkObjects, as a loaded scene's objects are.</summary>
+    public static void Wake(params Component[] roots)
+    {
+        foreach (var root in roots)
+        {
+            root.gameObject.SetActive(true);
+            root.GetComponent<NetworkObject>().Spawn();
+        }
+    }
 }

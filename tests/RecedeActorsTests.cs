@@ -99,24 +99,25 @@ public class RecedeActorsTests
         Assert.Equal(!forceRandom, enemy.NormalizedExistanceTime == RecedeTimeOfDay.Instance.trueNormalizedTimeOfDay);
     }
 
-    [Theory]
-    [InlineData(0.5f, 0f, false)]
-    [InlineData(0.5f, 600f, true)]
-    [InlineData(0f, 0f, true)]
-    public void EnemiesFromLaterCannotReachAPlayer(float existence, float playerOffset, bool reaches)
+    [Fact]
+    public void EnemiesFromLaterCannotReachAPlayer()
     {
         var round = Land();
-        var player = round.LocalPlayer;
+        World.RunFor(100f);
+        round.RecedeTime.TimeTravel(-60f);
+        World.Step();
         var nutcracker = Object.FindObjectOfType<NutcrackerEnemyAI>();
-        nutcracker.GetComponent<RecedeEnemy>().NormalizedExistanceTime = existence;
-        Recede(player).TimeTravelOffset = playerOffset;
-        player.isInsideFactory = true;
-        player.transform.position = nutcracker.transform.position;
-        round.RemotePlayer.transform.position = Vector3.one * 500f;
-        Assert.Equal(reaches, nutcracker.PlayerIsTargetable(player));
-        Assert.Equal(reaches ? player : null, nutcracker.CheckLineOfSightForPlayer());
-        Assert.Equal(reaches ? player : null, nutcracker.CheckLineOfSightForClosestPlayer());
-        Assert.Equal(reaches, nutcracker.CheckLineOfSightForLocalPlayer());
+        nutcracker.GetComponent<RecedeEnemy>().NormalizedExistanceTime = (RecedeTimeOfDay.Instance.trueCurrentDayTime - 30f) / round.TimeOfDay.totalTime;
+        foreach (var (player, other, reaches) in new[] { (round.LocalPlayer, round.RemotePlayer, false), (round.RemotePlayer, round.LocalPlayer, true) })
+        {
+            player.isInsideFactory = true;
+            player.transform.position = nutcracker.transform.position;
+            other.transform.position = Vector3.one * 500f;
+            Assert.Equal(reaches, nutcracker.PlayerIsTargetable(player));
+            Assert.Equal(reaches ? player : null, nutcracker.CheckLineOfSightForPlayer());
+            Assert.Equal(reaches ? player : null, nutcracker.CheckLineOfSightForClosestPlayer());
+            Assert.False(nutcracker.CheckLineOfSightForLocalPlayer());
+        }
     }
 
     [Fact]
@@ -140,6 +141,11 @@ public class RecedeActorsTests
         Assert.Equal("Suit1", remote.thisPlayerModel.material.name);
         Assert.True(remote.GetComponent<Collider>().enabled);
         Assert.Equal(1f, remote.voicePlayerState.Volume);
+        RecedeTimeOfDay.Instance.TimeTravelServerRpc(1, 45f);
+        World.Step();
+        round.RecedeTime.TimeTravel(45f);
+        World.Step(2);
+        Assert.Equal("Suit1", remote.thisPlayerModel.material.name);
     }
 
     [Theory]
@@ -149,7 +155,9 @@ public class RecedeActorsTests
     {
         var round = Land();
         var enemy = Object.Instantiate(round.Nutcracker.enemyPrefab);
-        var line = new GameObject("Bolt", typeof(LineRenderer)).GetComponent<LineRenderer>();
+        var line = new GameObject("Bolt", typeof(LineRenderer), typeof(AudioSource)).GetComponent<LineRenderer>();
+        var quiet = line.GetComponent<AudioSource>();
+        quiet.mute = true;
         line.transform.SetParent(enemy.transform, false);
         line.material = new Material { name = "Bolt" };
         World.Step();
@@ -165,11 +173,11 @@ public class RecedeActorsTests
         var mesh = enemy.GetComponent<MeshRenderer>();
         bool echo = method == RecedeHideMethod.ChangeMaterial;
         Assert.Equal(echo ? "BaseEchoMaterial" : "Nutcracker", mesh.material.name);
-        Assert.Equal((echo, false, "Bolt", false, true, echo), (mesh.enabled, line.enabled, line.material.name, enemy.GetComponent<Collider>().enabled, enemy.GetComponent<AudioSource>().mute, listed.activeSelf));
+        Assert.Equal((echo, false, "Bolt", false, true, echo, true), (mesh.enabled, line.enabled, line.material.name, enemy.GetComponent<Collider>().enabled, enemy.GetComponent<AudioSource>().mute, listed.activeSelf, quiet.mute));
         Assert.Equal(echo ? 1 : 2, fired);
         Object.Destroy(visibility);
         World.Step();
-        Assert.Equal(("Nutcracker", true, true, true, false, true), (mesh.material.name, mesh.enabled, line.enabled, enemy.GetComponent<Collider>().enabled, enemy.GetComponent<AudioSource>().mute, listed.activeSelf));
+        Assert.Equal(("Nutcracker", true, true, true, false, true, true), (mesh.material.name, mesh.enabled, line.enabled, enemy.GetComponent<Collider>().enabled, enemy.GetComponent<AudioSource>().mute, listed.activeSelf, quiet.mute));
     }
 
     [Theory]

@@ -118,7 +118,7 @@ public class GrabbableObject : NetworkBehaviour
     public Vector3 startFallingPosition;
     public Vector3 targetFloorPosition;
     public float fallTime = 1f;
-    public Battery insertedBattery;
+    public Battery insertedBattery = new Battery(false, 1f);
     public PlayerControllerB playerHeldBy;
     public MeshRenderer mainObjectRenderer;
 

@@ -39,7 +39,7 @@ namespace RecedeMod
         {
             get
             {
-                return (TimeOfDay.Instance.currentDayTime + TimeTravelOffset) / TimeOfDay.Instance.totalTime;
+                return (RecedeTimeOfDay.Instance.trueCurrentDayTime + TimeTravelOffset) / TimeOfDay.Instance.totalTime;
             }
         }
         public RecedeVisibilty visibility = null!;

@@ -22,7 +22,7 @@ public class RecedeAudioSource
     public void ApplyVisibility(bool isVisible)
     {
         if (audioSource == null) return;
-        audioSource.mute = wasEnabled && !isVisible;
+        audioSource.mute = !(wasEnabled && isVisible);
     }
 
     public AudioSource audioSource;
@@ -223,7 +223,7 @@ public class RecedeVisibilty : MonoBehaviour
                     g.ApplyVisibility(true);
             }
             
-            PreviousPlayerTimeline = CurrentTimeline;
+            PreviousPlayerTimeline = RecedeMoonController.Instance.LocalPlayer.CurrentTimeline;
             PreviousHideMethod = HideMethod;
             
             RecedeMod.LogInfo($"RecedeVisibilty: {name} changed to {CurrentTimeline}. Set {renderersSet} Renderers, {collidersSet} Colliders, {audiosSet} AudioSources using {HideMethod}.");

@@ -205,7 +205,7 @@ public class RecedeActorsTests
         coil.OnTriggerEnter(round.LocalPlayer.GetComponent<Collider>());
         Assert.Equal(CauseOfDeath.Electrocution, round.LocalPlayer.causeOfDeath);
         Assert.Equal(coil.transform.position, bolt.position);
-        Assert.Equal(new[] { "Zap", "Zap" }, coil.audioSource.PlayedClips.Select(c => c.name));
+        Assert.Equal(new[] { "Zap" }, coil.audioSource.PlayedClips.Select(c => c.name));
         var body = round.LocalPlayer.deadBody.bodyParts[0].transform;
         body.position = new Vector3(45f, 0f, 40f);
         World.Step(2);
@@ -258,6 +258,21 @@ public class RecedeActorsTests
         Assert.Equal((false, null, true, true, true), (item.isHeld, item.playerHeldBy, item.GetComponent<Collider>().enabled, item.GetComponent<MeshRenderer>().enabled, item.hasHitGround));
         Assert.Contains("Throw", player.playerBodyAnimator.FiredTriggers);
         Assert.Equal(0.45f, item.insertedBattery.charge, 3);
+    }
+
+    [Fact]
+    public void DroppingAPocketedItemKeepsTheHeldOneAndTheRestOfTheWeight()
+    {
+        var round = Land();
+        var player = round.LocalPlayer;
+        var held = player.currentlyHeldObjectServer = GiveItem(player, 0, 1f);
+        GiveItem(player, 2, 1f).itemProperties.weight = 1.2f;
+        held.itemProperties.weight = 1.5f;
+        player.isHoldingObject = player.twoHanded = round.HUD.holdingTwoHandedItem.enabled = true;
+        player.carryWeight = 1.7f;
+        Controller.DropSpesficItemOnplayerClientRpc(0, 2);
+        Assert.Equal((true, held, true, true), (player.isHoldingObject, player.currentlyHeldObjectServer, player.twoHanded, round.HUD.holdingTwoHandedItem.enabled));
+        Assert.Equal(1.5f, player.carryWeight, 4);
     }
 
     [Fact]

@@ -74,6 +74,8 @@ public class RecedeRoundTests
         r.StartOfRound.StartNewRoundEvent.Invoke();
         World.RunFor(1.1f);
         Assert.Equal("", tip.text);
+        Object.Destroy(c.gameObject);
+        r.StartOfRound.StartNewRoundEvent.Invoke();
     }
 
     [Fact]

@@ -91,6 +91,7 @@ public class Item : ScriptableObject
     public string itemName = "";
     public bool isScrap;
     public bool syncDiscardFunction;
+    public float weight = 1f;
     public float verticalOffset;
     public string grabAnim = "";
 }

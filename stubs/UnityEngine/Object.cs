@@ -153,6 +153,7 @@ public class MonoBehaviour : Behaviour
 
     public Coroutine StartCoroutine(IEnumerator routine)
     {
+        if (destroyed) throw new NullReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.");
         var c = new Coroutine(this, routine);
         World.Coroutines.Add(c);
         c.Step();

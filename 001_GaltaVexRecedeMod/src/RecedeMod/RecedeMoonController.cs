@@ -289,7 +289,8 @@ namespace RecedeMod
 
             if(Player.IsOwner)
             {
-                HUDManager.Instance.holdingTwoHandedItem.enabled = false;
+                if(Player.currentlyHeldObjectServer == gScript)
+                    HUDManager.Instance.holdingTwoHandedItem.enabled = false;
                 HUDManager.Instance.itemSlotIcons[SlotIndex].enabled = false;
                 HUDManager.Instance.ClearControlTips();
             }
@@ -305,12 +306,12 @@ namespace RecedeMod
                 }
                 Player.playerBodyAnimator.SetBool("cancelHolding", true);
                 Player.playerBodyAnimator.SetTrigger("Throw");
+                Player.activatingItem = false;
+                Player.twoHanded = false;
+                Player.currentlyHeldObjectServer = null;
             }
 
-            Player.activatingItem = false;
-            Player.twoHanded = false;
-            Player.carryWeight = 1f;
-            Player.currentlyHeldObjectServer = null;
+            Player.carryWeight = Mathf.Clamp(Player.carryWeight - (gScript.itemProperties.weight - 1f), 1f, 10f);
         }
 
         [ServerRpc(RequireOwnership = false)]
@@ -364,6 +365,7 @@ namespace RecedeMod
         public override void OnDestroy()
         {
             base.OnDestroy();
+            StartOfRound.Instance.StartNewRoundEvent.RemoveListener(OnNewRoundStarted);
 
             // Cleanup HUD element when unloaded
             if (Clock2Instance != null)

@@ -43,7 +43,7 @@ namespace RecedeMod
         public void ZapPlayerClientRpc(ulong playerId)
         {
             PlayerControllerB player = NotezyLib.Utils.PlayerUtils.GetPlayerByClientId(playerId);
-            if (player != null)
+            if (player != null && !player.IsOwner)
             {
                 ZapPlayerLocalClient(player);
             }

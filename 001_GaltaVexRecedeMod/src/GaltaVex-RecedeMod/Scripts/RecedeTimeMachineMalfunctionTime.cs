@@ -30,8 +30,8 @@ public class TimeMachineMalfunctionTime
         int minPastOffset = -100;
         int maxPastOffset = -25;
 
-        PastOffset = random.Next(minPastOffset - 1, maxPastOffset + 1);
-        FutureOffset = random.Next(minFutureOffset - 1, maxFutureOffset + 1);
+        PastOffset = random.Next(minPastOffset, maxPastOffset + 1);
+        FutureOffset = random.Next(minFutureOffset, maxFutureOffset + 1);
 
         foreach (var player in RecedeMoonController.Instance.AllRecedePlayers)
         {

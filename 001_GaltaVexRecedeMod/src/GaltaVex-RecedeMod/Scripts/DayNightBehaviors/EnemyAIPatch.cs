@@ -32,7 +32,7 @@ public class EnemyAIPatch
     [HarmonyPostfix]
     public static void StartPostfix(EnemyAI __instance)
     {
-        if (__instance == null || __instance.enemyType == null)
+        if (__instance == null || __instance.enemyType == null || RecedeTimeOfDay.Instance == null)
         {
             return;
         }

@@ -13,6 +13,7 @@ public class HUDManagerPatch
     [HarmonyPostfix]
     public static void SetClockPostfix()
     {
+        if (RecedeMoonController.Instance == null || RecedeTimeOfDay.Instance == null) return;
         RecedeMoonController.Instance.SetClock2(RecedeTimeOfDay.Instance.trueNormalizedTimeOfDay, TimeOfDay.Instance.numberOfHours);
     }
     
@@ -20,6 +21,7 @@ public class HUDManagerPatch
     [HarmonyPostfix]
     public static void SetClockIconPostfix()
     {
+        if (RecedeMoonController.Instance == null || RecedeTimeOfDay.Instance == null) return;
         RecedeMoonController.Instance.SetClockIcon2(TimeOfDay.Instance.GetDayPhase(RecedeTimeOfDay.Instance.trueNormalizedTimeOfDay));
     }
     

@@ -60,6 +60,19 @@ public class ExtrasTests
     }
 
     [Fact]
+    public void PosyAndEggOwnedByAnotherPlayerTakeTheLocalPlayersHits()
+    {
+        var round = Land();
+        MinPosyGrowTime.InternalValue = MaxPosyGrowTime.InternalValue = 0f;
+        World.RunFor(2f);
+        round.Posy.NetworkObject.ChangeOwnership(1);
+        round.Egg.NetworkObject.ChangeOwnership(1);
+        Assert.True(round.ShovelHit(round.Posy) && round.ShovelHit(round.Egg, 3));
+        Assert.Contains("HitPlayer", round.Posy.GetComponent<Animator>().FiredTriggers);
+        Assert.Equal(17f, round.Egg.HP);
+    }
+
+    [Fact]
     public void PosyWithoutPelletTypesStaysDisabledUntilOneIsRegistered()
     {
         var round = Land();
@@ -233,7 +246,7 @@ public class ExtrasTests
         World.RunFor(5f);
         Assert.True(nectar == null);
         Assert.Equal(4, pikmin.Count(p => p.CurrentGrowthStage == 2));
-        Assert.Contains(Log, l => l.EndsWith("Refreshing Nectar Instances!"));
+        Assert.DoesNotContain(Log, l => l.EndsWith("Refreshing Nectar Instances!"));
     }
 
     [Theory]

@@ -69,15 +69,16 @@ public class CandyPopBud : NetworkBehaviour
             else
             {
                 TransformType = possibleTypes[UnityEngine.Random.Range(0, possibleTypes.Count)];
-                SetTransformTypeRpc(TransformType.PikminTypeID);
+                SetTransformTypeRpc(TransformType.PikminTypeID, (int)LethalMinExtras.MaxCPBTransforms);
             }
             maxTransformCount = (int)LethalMinExtras.MaxCPBTransforms;
         }
     }
 
     [Rpc(SendTo.ClientsAndHost)]
-    public void SetTransformTypeRpc(int typeID)
+    public void SetTransformTypeRpc(int typeID, int maxTransforms)
     {
+        maxTransformCount = maxTransforms;
         var pikType = LethalMin.LethalMin.GetPikminTypeByID(typeID);
         if (pikType == null)
         {
@@ -152,7 +153,7 @@ public class CandyPopBud : NetworkBehaviour
         if (isTransforming)
             return;
 
-        if (transformCount < 0)
+        if (transformCount > 0)
         {
             isNearPlayer = true;
         }

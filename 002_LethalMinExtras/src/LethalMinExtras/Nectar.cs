@@ -31,8 +31,9 @@ namespace LethalMinExtras
             Instances.Add(this);
         }
 
-        private void OnDestory()
+        public override void OnDestroy()
         {
+            base.OnDestroy();
             Instances.Remove(this);
         }
 

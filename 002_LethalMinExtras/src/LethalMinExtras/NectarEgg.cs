@@ -36,7 +36,7 @@ namespace LethalMinExtras
             int hitID = -1
         )
         {
-            if (IsOwner)
+            if (playerWhoHit != null ? playerWhoHit.IsOwner : IsOwner)
                 TakeDamageRpc(HP, force, true);
             return true;
         }

@@ -16,7 +16,7 @@ public class PelletPosy : NetworkBehaviour, IHittable
         if (GrowStage < 2)
             return false;
             
-        if (IsOwner)
+        if (playerWhoHit != null ? playerWhoHit.IsOwner : IsOwner)
             TakeDamageRpc(HP, force, true);
         
         return true;
@@ -64,7 +64,7 @@ public class PelletPosy : NetworkBehaviour, IHittable
         
         List<PikminType> types = LethalMin.LethalMin.RegisteredPikminTypes.Values.Where(t => PikChecks.IsPikminValidForPelletSelection(t)).ToList();
         pelletType = types[UnityEngine.Random.Range(0, types.Count)];
-        CycleIndex = types.IndexOf(pelletType);
+        CycleIndex = (types.IndexOf(pelletType) + 1) % types.Count;
         
         SyncPelletRpc(pellet.NetworkObject);
         SetPelletTypeRpc(pelletType.PikminTypeID);

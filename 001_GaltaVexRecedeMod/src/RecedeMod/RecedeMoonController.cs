@@ -34,7 +34,7 @@ namespace RecedeMod
 
         public Animator TransitionAnim = null!;
 
-        bool BSETrueWhenStart = false;
+        bool begunSpawningEnemiesAtStart = false;
 
         #region Debug Settings
 
@@ -53,7 +53,7 @@ namespace RecedeMod
         private string timeOffsetInput = "0";
         public static bool debugMode = false;
 
-        bool DTMMM = false;
+        bool disableTimeMachine = false;
 
         #endregion
 
@@ -120,7 +120,7 @@ namespace RecedeMod
             TransitionAnim.transform.localPosition = new Vector3(0, 0, 1);
             TransitionAnim.transform.localRotation = Quaternion.Euler(0, 0, 0);
 
-            BSETrueWhenStart = RoundManager.Instance.begunSpawningEnemies;
+            begunSpawningEnemiesAtStart = RoundManager.Instance.begunSpawningEnemies;
 
             StartOfRound.Instance.StartNewRoundEvent.AddListener(OnNewRoundStarted);
         }
@@ -145,12 +145,12 @@ namespace RecedeMod
             Clock2Animator.SetBool("visible", HUDManager.Instance.quotaAnimator.GetBool("visible") && clock2Enabled);
             Clock2.targetAlpha = (int)LocalPlayer.CurrentTimeline == 0 ? 0 : HUDManager.Instance.Clock.targetAlpha;
 
-            if(BSETrueWhenStart && !RoundManager.Instance.begunSpawningEnemies)
+            if(begunSpawningEnemiesAtStart && !RoundManager.Instance.begunSpawningEnemies)
             {
-                BSETrueWhenStart = false;
+                begunSpawningEnemiesAtStart = false;
             }
 
-            if(!BSETrueWhenStart && !preSpawnedAllEnemies && RoundManager.Instance.begunSpawningEnemies)
+            if(!begunSpawningEnemiesAtStart && !preSpawnedAllEnemies && RoundManager.Instance.begunSpawningEnemies)
             {
                 PrespawnEnemies();
                 preSpawnedAllEnemies = true;
@@ -564,8 +564,8 @@ namespace RecedeMod
 
             if(IsServer)
             {
-                DTMMM = GUILayout.Toggle(DTMMM, "Disable Time Machine", toggleStyle);
-                timeMachine.Disabled.Value = DTMMM;
+                disableTimeMachine = GUILayout.Toggle(disableTimeMachine, "Disable Time Machine", toggleStyle);
+                timeMachine.Disabled.Value = disableTimeMachine;
             }
 
             GUILayout.EndScrollView();

@@ -24,11 +24,11 @@ namespace RecedeMod
         {
             if (other.CompareTag("Player"))
             {
-                var label = other.GetComponent<PlayerControllerB>();
-                if (label != null && label.isPlayerControlled && label.IsOwner)
+                var player = other.GetComponent<PlayerControllerB>();
+                if (player != null && player.isPlayerControlled && player.IsOwner)
                 {
-                    ZapPlayerLocalClient(label);
-                    ZapPlayerServerRpc(label.OwnerClientId);
+                    ZapPlayerLocalClient(player);
+                    ZapPlayerServerRpc(player.OwnerClientId);
                 }
             }
         }

@@ -14,7 +14,7 @@ namespace RecedeMod.MoonPatches
 
             FieldInfo currentDayTimeField = AccessTools.Field(typeof(TimeOfDay), "currentDayTime");
             FieldInfo trueCurrentDayTimeField = AccessTools.Field(typeof(RecedeTimeOfDay), "trueCurrentDayTime");
-            PropertyInfo currentTimeOfDayInstance = AccessTools.Property(typeof(RecedeTimeOfDay), "Instance");
+            PropertyInfo recedeTimeOfDayInstance = AccessTools.Property(typeof(RecedeTimeOfDay), "Instance");
             
             for (int i = 0; i < codes.Count; i++)
             {
@@ -24,7 +24,7 @@ namespace RecedeMod.MoonPatches
                     // Replace the code that gets this.currentDayTime with RecedeTimeOfDay.Instance.trueCurrentDayTime
                     codes.RemoveAt(i - 1);
                     i--;
-                    codes[i] = new CodeInstruction(OpCodes.Call, currentTimeOfDayInstance.GetGetMethod());
+                    codes[i] = new CodeInstruction(OpCodes.Call, recedeTimeOfDayInstance.GetGetMethod());
                     codes.Insert(i + 1, new CodeInstruction(OpCodes.Ldfld, trueCurrentDayTimeField));
                     i++;
                 }

@@ -114,8 +114,8 @@ public class RecedeTimeOfDay : NetworkBehaviour
 
 	public string GetFormmatedTime(float timeNormalized, float numberOfHours, bool createNewLine = true)
 	{
-		int num = (int)(timeNormalized * (60f * numberOfHours)) + 360;
-		int num2 = (int)Mathf.Floor(num / 60);
+		int totalMinutes = (int)(timeNormalized * (60f * numberOfHours)) + 360;
+		int hours = (int)Mathf.Floor(totalMinutes / 60);
 		if (!createNewLine)
 		{
 			newLine = " ";
@@ -125,11 +125,11 @@ public class RecedeTimeOfDay : NetworkBehaviour
 			newLine = "\n";
 		}
 		amPM = newLine + "AM";
-		if (num2 >= 24)
+		if (hours >= 24)
 		{
 			return "12:00" + newLine + "AM";
 		}
-		if (num2 < 12)
+		if (hours < 12)
 		{
 			amPM = newLine + "AM";
 		}
@@ -137,13 +137,12 @@ public class RecedeTimeOfDay : NetworkBehaviour
 		{
 			amPM = newLine + "PM";
 		}
-		if (num2 > 12)
+		if (hours > 12)
 		{
-			num2 %= 12;
+			hours %= 12;
 		}
-		int num3 = num % 60;
-		string text = string.Format("{0:00}:{1:00}", num2, num3).TrimStart('0') + amPM;
-		return text;
+		int minutes = totalMinutes % 60;
+		return string.Format("{0:00}:{1:00}", hours, minutes).TrimStart('0') + amPM;
 	}
 
 	public float CalculatePlanetTime(SelectableLevel level)

@@ -143,7 +143,7 @@ namespace RecedeMod
         void Update()
         {
             Clock2Animator.SetBool("visible", HUDManager.Instance.quotaAnimator.GetBool("visible") && clock2Enabled);
-            Clock2.targetAlpha = (int)LocalPlayer.CurrentTimeline == 0 ? 0 : HUDManager.Instance.Clock.targetAlpha;
+            Clock2.targetAlpha = LocalPlayer.CurrentTimeline == RecedeTimeline.Present ? 0 : HUDManager.Instance.Clock.targetAlpha;
 
             if(begunSpawningEnemiesAtStart && !RoundManager.Instance.begunSpawningEnemies)
             {
@@ -266,7 +266,7 @@ namespace RecedeMod
             gScript.isHeld = false;
             gScript.isPocketed = false;
 
-            Debug.Log((object)string.Format("Drop spsefic held item A {0}; item parent: {1}; {2}; {3}", gScript.startFallingPosition, gScript.transform.parent, gScript.transform.parent.InverseTransformPoint(gScript.transform.position), gScript.transform.position));
+            Debug.Log(string.Format("Drop spsefic held item A {0}; item parent: {1}; {2}; {3}", gScript.startFallingPosition, gScript.transform.parent, gScript.transform.parent.InverseTransformPoint(gScript.transform.position), gScript.transform.position));
             Debug.DrawRay(gScript.transform.position, Vector3.up, Color.red, 25f);
 
             gScript.startFallingPosition = gScript.transform.parent.InverseTransformPoint(gScript.transform.position);
@@ -352,9 +352,7 @@ namespace RecedeMod
             }
 
             // Use the custom time calculation from RecedeTimeOfDay
-            string t = RecedeTimeOfDay.Instance.GetFormmatedTime(timeNormalized, numberOfHours, false);
-            
-            clockNumber2.text = t;
+            clockNumber2.text = RecedeTimeOfDay.Instance.GetFormmatedTime(timeNormalized, numberOfHours, false);
         }
 
         public void SetClockIcon2(DayMode dayMode)

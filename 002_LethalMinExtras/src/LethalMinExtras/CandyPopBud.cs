@@ -69,9 +69,9 @@ public class CandyPopBud : NetworkBehaviour
             else
             {
                 TransformType = possibleTypes[UnityEngine.Random.Range(0, possibleTypes.Count)];
-                SetTransformTypeRpc(TransformType.PikminTypeID, (int)LethalMinExtras.MaxCPBTransforms);
+                SetTransformTypeRpc(TransformType.PikminTypeID, LethalMinExtras.MaxCPBTransforms);
             }
-            maxTransformCount = (int)LethalMinExtras.MaxCPBTransforms;
+            maxTransformCount = LethalMinExtras.MaxCPBTransforms;
         }
     }
 

@@ -115,7 +115,7 @@ public class RecedeTimeOfDay : NetworkBehaviour
 	public string GetFormmatedTime(float timeNormalized, float numberOfHours, bool createNewLine = true)
 	{
 		int totalMinutes = (int)(timeNormalized * (60f * numberOfHours)) + 360;
-		int hours = (int)Mathf.Floor(totalMinutes / 60);
+		int hours = totalMinutes / 60;
 		if (!createNewLine)
 		{
 			newLine = " ";
